@@ -65,7 +65,8 @@ namespace SecurityGroupsOpenPorts
                 // Blocks on the async call, since the handler is synchronous; a single request is
                 // sent, so the result is whatever one page of groups holds.
                 var response = client.DescribeSecurityGroupsAsync(new DescribeSecurityGroupsRequest()).Result;
-                return response.SecurityGroups;
+                // A region with no groups answers with no list at all.
+                return response.SecurityGroups ?? new List<SecurityGroup>();
             }
         }
 
@@ -82,14 +83,15 @@ namespace SecurityGroupsOpenPorts
             {
                 var openPorts = new HashSet<int>();
 
-                foreach (var ipPermission in securityGroup.IpPermissions)
+                // A group with no inbound rules has no list at all.
+                foreach (var ipPermission in securityGroup.IpPermissions ?? new List<IpPermission>())
                 {
                     // Only rules whose protocol string is exactly "tcp" are checked; any other
                     // protocol value is skipped.
                     if (ipPermission.IpProtocol != "tcp")
                         continue;
 
-                    if (ipPermission.IpRanges == null || ipPermission.IpRanges.Count == 0)
+                    if (ipPermission.Ipv4Ranges == null || ipPermission.Ipv4Ranges.Count == 0)
                         continue;
 
                     foreach (var port in whitelistedPorts)
@@ -98,7 +100,7 @@ namespace SecurityGroupsOpenPorts
                         // matches every watched port up to 6000, for example 5500.
                         if (ipPermission.FromPort <= port && ((ipPermission.ToPort == 0 ? (int?) 6000: ipPermission.ToPort) >= port))
                         {
-                            if (!ipPermission.IpRanges.Contains("0.0.0.0/0"))
+                            if (!ipPermission.Ipv4Ranges.Any(x => x.CidrIp == "0.0.0.0/0"))
                                 continue;
                             if (openPorts.Contains(port))
                                 continue;
