@@ -86,21 +86,23 @@ namespace SecurityGroupsOpenPorts
                 // A group with no inbound rules has no list at all.
                 foreach (var ipPermission in securityGroup.IpPermissions ?? new List<IpPermission>())
                 {
-                    // Only rules whose protocol string is exactly "tcp" are checked; any other
-                    // protocol value is skipped.
-                    if (ipPermission.IpProtocol != "tcp")
+                    // Only rules whose protocol string is exactly "tcp", or "-1" (all protocols and
+                    // ports), are checked; any other protocol value is skipped.
+                    if (ipPermission.IpProtocol != "tcp" && ipPermission.IpProtocol != "-1")
                         continue;
 
-                    if (ipPermission.Ipv4Ranges == null || ipPermission.Ipv4Ranges.Count == 0)
+                    if ((ipPermission.Ipv4Ranges == null || ipPermission.Ipv4Ranges.Count == 0) &&
+                        (ipPermission.Ipv6Ranges == null || ipPermission.Ipv6Ranges.Count == 0))
                         continue;
 
                     foreach (var port in whitelistedPorts)
                     {
                         // A ToPort of 0 is treated as 6000, so a rule with FromPort 0 and ToPort 0
                         // matches every watched port up to 6000, for example 5500.
-                        if (ipPermission.FromPort <= port && ((ipPermission.ToPort == 0 ? (int?) 6000: ipPermission.ToPort) >= port))
+                        if (ipPermission.IpProtocol == "-1" || ipPermission.FromPort <= port && ((ipPermission.ToPort == 0 ? (int?) 6000: ipPermission.ToPort) >= port))
                         {
-                            if (!ipPermission.Ipv4Ranges.Any(x => x.CidrIp == "0.0.0.0/0"))
+                            if (!(ipPermission.Ipv4Ranges ?? new List<IpRange>()).Any(x => x.CidrIp == "0.0.0.0/0") &&
+                                !(ipPermission.Ipv6Ranges ?? new List<Ipv6Range>()).Any(x => x.CidrIpv6 == "::/0"))
                                 continue;
                             if (openPorts.Contains(port))
                                 continue;
@@ -133,8 +135,8 @@ namespace SecurityGroupsOpenPorts
                 evaluationObject.OrderingTimestamp = DateTime.UtcNow;
                 evaluationObject.ComplianceResourceId = securityGroupPort.SecurityGroupId;
                 evaluationObject.ComplianceType = securityGroupPort.ComplianceType;
-                // Compliant groups still get this annotation, ending in an empty list.
-                evaluationObject.Annotation = $"The following ports are open to the public: {String.Join(", ", securityGroupPort.OpenPorts)}";
+                // Only groups with open watched ports get an annotation.
+                evaluationObject.Annotation = securityGroupPort.OpenPorts.Any() ? $"The following ports are open to the public: {String.Join(", ", securityGroupPort.OpenPorts)}" : null;
                 
                 evaluations.Add(evaluationObject);
             }

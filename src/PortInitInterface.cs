@@ -13,8 +13,9 @@ namespace SecurityGroupsOpenPorts
         /// <returns></returns>
         public HashSet<int> GetWhiteListPorts(ConfigRuleInput input)
         {
-            // Expected to be a JSON object whose values are all strings.
-            var ruleParameters = input.ruleParameters;
+            // Expected to be a JSON object whose values are all strings; a rule without parameters
+            // has none, and gets the default set.
+            var ruleParameters = input.ruleParameters ?? "{}";
 
             var jsonParams = JsonConvert.DeserializeObject<Dictionary<string, string>>(ruleParameters);
 

@@ -61,13 +61,17 @@ namespace SecurityGroupsOpenPorts.Tests
             var lines = Run("{\"SshPort\":\"22\"}",
                 OpenGroup("sg-open", 22, 22, "0.0.0.0/0"),
                 OpenGroup("sg-private", 22, 22, "10.0.0.0/16"),
-                new { GroupId = "sg-no-rules" });
+                new { GroupId = "sg-no-rules" },
+                new { GroupId = "sg-all-traffic", IpPermissions = new[] { new { IpProtocol = "-1", IpRanges = new[] { new { CidrIp = "0.0.0.0/0" } } } } },
+                new { GroupId = "sg-open-ipv6", IpPermissions = new[] { new { IpProtocol = "tcp", FromPort = 22, ToPort = 22, Ipv6Ranges = new[] { new { CidrIpv6 = "::/0" } } } } });
 
             Assert.Equal(new[]
             {
                 "sg-open NON_COMPLIANT The following ports are open to the public: 22",
-                "sg-private COMPLIANT The following ports are open to the public: ",
-                "sg-no-rules COMPLIANT The following ports are open to the public: "
+                "sg-private COMPLIANT ",
+                "sg-no-rules COMPLIANT ",
+                "sg-all-traffic NON_COMPLIANT The following ports are open to the public: 22",
+                "sg-open-ipv6 NON_COMPLIANT The following ports are open to the public: 22"
             }, lines);
         }
 

@@ -21,9 +21,10 @@ namespace SecurityGroupsOpenPorts.Tests
         [Fact]
         public void GivesTheDefaultSetWhenNoPortIsValid()
         {
-            var ports = Ports("{\"SshPort\":\"ssh\",\"Other\":\"80\"}");
+            var defaults = new HashSet<int> { 20, 21, 1433, 1434, 3306, 3389, 4333, 5432, 5500 };
 
-            Assert.Equal(new HashSet<int> { 20, 21, 1433, 1434, 3306, 3389, 4333, 5432, 5500 }, ports);
+            Assert.Equal(defaults, Ports("{\"SshPort\":\"ssh\",\"Other\":\"80\"}"));
+            Assert.Equal(defaults, Ports(null));
         }
     }
 }
