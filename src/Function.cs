@@ -99,7 +99,7 @@ namespace SecurityGroupsOpenPorts
                     {
                         // A ToPort of 0 is treated as 6000, so a rule with FromPort 0 and ToPort 0
                         // matches every watched port up to 6000, for example 5500.
-                        if (ipPermission.IpProtocol == "-1" || ipPermission.FromPort <= port && ((ipPermission.ToPort == 0 ? (int?) 6000: ipPermission.ToPort) >= port))
+                        if (ipPermission.IpProtocol == "-1" || ipPermission.FromPort <= port && ((ipPermission.ToPort == 0 ? 6000 : ipPermission.ToPort) >= port))
                         {
                             if (!(ipPermission.Ipv4Ranges ?? new List<IpRange>()).Any(x => x.CidrIp == "0.0.0.0/0") &&
                                 !(ipPermission.Ipv6Ranges ?? new List<Ipv6Range>()).Any(x => x.CidrIpv6 == "::/0"))
@@ -185,10 +185,9 @@ namespace SecurityGroupsOpenPorts
 
         private IEnumerable<List<T>> SegmentList<T>(IEnumerable<T> source, int size)
         {
-            bool next;
             // Re-enumerates the source for every check and every batch; the loop ends once
             // skipping i items leaves nothing.
-            for (int i = 0; next = source.Skip(i).Take(size).Any(); i += size)
+            for (int i = 0; source.Skip(i).Take(size).Any(); i += size)
             {
                 yield return new List<T>(source.Skip(i).Take(size));
             }
